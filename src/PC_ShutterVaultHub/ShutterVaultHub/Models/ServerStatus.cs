@@ -1,0 +1,4 @@
+namespace ShutterVaultHub.Models
+{
+    public enum ServerStatus { Offline, Online, Starting, Stopping, Unknown }
+}

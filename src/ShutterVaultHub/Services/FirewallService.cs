@@ -1,0 +1,3 @@
+namespace ShutterVaultHub.Services;
+
+public record FirewallCheck(FirewallAccess Access, bool OnPublicNetwork);
