@@ -507,7 +507,7 @@ public sealed class PeopleService : IPeopleService
     /// <summary>
     /// Asks the server's node tool what is inside a library.
     /// </summary>
-    public async Task<LibraryInfo?> ReadLibraryInfoAsync(string folder, bool count)
+    public async Task<LibraryInfo?> ReadLibraryInfoAsync(string folder, bool count = false)
     {
         var node = _processManager.NodeExecutableFullPath;
         var script = Path.Combine(ServerDirectory, "tools", "library-info.js");

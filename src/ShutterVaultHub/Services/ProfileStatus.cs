@@ -7,7 +7,7 @@ namespace ShutterVaultHub.Services;
 /// </summary>
 public sealed record ProfileProblem(
     string Key, string Title, string Description,
-    DateTime? Since, string? ActionText = null, string? Action = null);
+    DateTime? Since = null, string? ActionText = null, string? Action = null);
 
 /// <summary>
 /// What to say about a profile: the problems it has and its one status line.

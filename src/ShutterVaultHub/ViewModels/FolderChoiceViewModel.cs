@@ -237,7 +237,7 @@ public sealed class FolderChoiceViewModel : BaseViewModel
         _info = info;
         RaiseAll();
 
-        var detailed = await _people.ReadLibraryInfoAsync(folder, detailed: true);
+        var detailed = await _people.ReadLibraryInfoAsync(folder, count: true);
         if (ticket != _infoTicket || detailed is null) return;
         _info = detailed;
         RaiseAll();

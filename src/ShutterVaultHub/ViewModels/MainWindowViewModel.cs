@@ -417,8 +417,8 @@ namespace ShutterVaultHub.ViewModels
                             Phones.Add(new PhoneRow(p,
                                 DescribePhoneBackup(p),
                                 DescribePhone(p, s.Person.Name),
-                                new RelayCommand(() => ConfirmRemovePhone(p, target)),
-                                new RelayCommand(() => PromptRenamePhone(p, target))));
+                                () => ConfirmRemovePhone(p, target),
+                                () => PromptRenamePhone(p, target)));
                         }
                     }
                     HasPhones = Phones.Count > 0;
@@ -668,8 +668,8 @@ namespace ShutterVaultHub.ViewModels
                 foreach (var p in list.OrderByDescending(p => p.LastSeenAt ?? p.CreatedAt ?? DateTime.MinValue))
                 {
                     Phones.Add(new PhoneRow(p, DescribePhoneBackup(p), DescribePhone(p),
-                        new RelayCommand(() => ConfirmRemovePhone(p)),
-                        new RelayCommand(() => PromptRenamePhone(p))));
+                        () => ConfirmRemovePhone(p),
+                        () => PromptRenamePhone(p)));
                 }
                 HasPhones = Phones.Count > 0;
             }

@@ -27,7 +27,7 @@ namespace ShutterVaultHub.Services
         Task SaveAsync();
         Task WriteLibrariesFileAsync();
         List<FoundBackup> FindBackups(string folder);
-        Task<LibraryInfo> ReadLibraryInfoAsync(string folder, bool count);
+        Task<LibraryInfo?> ReadLibraryInfoAsync(string folder, bool count = false);
         string LibrariesFilePath { get; }
         event EventHandler? PeopleChanged;
     }

@@ -74,7 +74,7 @@ namespace ShutterVaultHub.ViewModels
             {
                 _personName = existing.Name;
                 Folder.Name = existing.Name;
-                Folder.SetFolder(existing.Folder, saveName: true);
+                Folder.SetFolder(existing.Folder, byUser: true);
             }
 
             BackCommand = new RelayCommand(GoBack, () => CurrentStep > StepWelcome && !IsBusy);
@@ -585,7 +585,7 @@ namespace ShutterVaultHub.ViewModels
 
                 if (dialog.ShowDialog() == true)
                 {
-                    Folder.SetFolder(dialog.FolderName, saveName: true);
+                    Folder.SetFolder(dialog.FolderName, byUser: true);
                 }
             }
             catch (Exception ex)
