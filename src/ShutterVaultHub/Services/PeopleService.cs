@@ -148,12 +148,14 @@ public sealed class PeopleService : IPeopleService
     }
 
     /// <summary>Why a folder won't work, as words, or null when it will.</summary>
-    public string? FolderProblem(string folder, string? exceptId = null)
+    public string? FolderProblem(string folder, string? exceptId = null) => FolderProblem(folder, People, exceptId);
+
+    public static string? FolderProblem(string folder, IReadOnlyList<PersonSettings> people, string? exceptId = null)
     {
         if (string.IsNullOrWhiteSpace(folder)) return Loc.T("Choose a folder.");
         if (!Path.IsPathRooted(folder)) return Loc.T("Choose a whole folder path, starting with a drive letter.");
 
-        foreach (var person in People)
+        foreach (var person in people)
         {
             if (person.Id == exceptId) continue;
 
