@@ -354,8 +354,7 @@ public class ProcessManagerService : IProcessManagerService
     private bool Fail(string english, Exception? ex = null)
     {
         _logger.LogWarning(ex, "Backup service: {Reason}", english);
-        try { LastErrorMessage = Loc.T(english); }
-        catch { LastErrorMessage = english; } // Loc needs WPF, which the Linux test host lacks
+        LastErrorMessage = Loc.T(english);
         return false;
     }
 }

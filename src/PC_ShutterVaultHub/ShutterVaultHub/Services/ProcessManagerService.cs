@@ -7,7 +7,7 @@ namespace ShutterVaultHub.Services
     public interface IProcessManagerService
     {
         bool IsPackagedInstall { get; }
-        string NodeExecutableFullPath { get; }
+        string? NodeExecutableFullPath { get; }
         string ServerDirectory { get; }
         string GetLogDirectory();
         Task<bool> IsPM2InstalledAsync();
