@@ -92,7 +92,7 @@ namespace ShutterVaultHub.Services
         public string FeedAddress()
         {
             string? o = _feedOverride();
-            return string.IsNullOrWhiteSpace(o) || !UpdateFeed.IsAllowedAddress(o) ? "https://downloads.example/updates/windows.json" : o.Trim();
+            return string.IsNullOrWhiteSpace(o) || !UpdateFeed.IsAllowedAddress(o) ? UpdateFeed.Address : o.Trim();
         }
 
         /// <summary>Start checking — a minute after start-up, then once an hour.</summary>

@@ -89,6 +89,10 @@ public sealed class AddProfileViewModel : BaseViewModel, IDisposable
             CommandManager.InvalidateRequerySuggested();
         }
 
+        // The server reads the libraries file as it starts: restart it, so the new profile answers.
+        var server = App.GetService<IProcessManagerService>();
+        if ((await server.GetServerStatusAsync()).Status == ServerStatus.Online) await server.RestartServerAsync();
+
         Added = added;
         OnPropertyChanged(nameof(Added));
         OnPropertyChanged(nameof(IsNaming));
