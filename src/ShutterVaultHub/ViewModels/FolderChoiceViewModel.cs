@@ -105,8 +105,8 @@ public sealed class FolderChoiceViewModel : BaseViewModel
             bool exact = string.Equals(Path.GetFileName(PeopleService.Normalize(UseFolder ?? _check.UseFolder)),
                                        PeopleService.FolderNameFor(Name), StringComparison.OrdinalIgnoreCase);
             if (_check.Kind == FolderKind.BackupInside)
-                return exact ? $"✓ Keeping {PersonText.Possessive(Name)} older backup"
-                             : "✓ Keeping the older backup";
+                return exact ? Loc.F("✓ Keeping {0} older backup", PersonText.Possessive(Name))
+                             : Loc.T("✓ Keeping the older backup");
             return exact ? Loc.F("✓ {0} backup is already here", PersonText.Possessive(Name))
                          : Loc.T("✓ This folder already has a Shutter Vault backup");
         }

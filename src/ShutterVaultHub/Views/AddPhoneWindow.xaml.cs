@@ -20,7 +20,7 @@ public partial class AddPhoneWindow : Window
 
         _vm.Connected += (_, _) =>
         {
-            DoneButton.Content = "Done";
+            DoneButton.Content = Loc.T("Done");
             DoneButton.Style = (Style)FindResource("AccentButton");
         };
 
