@@ -31,7 +31,11 @@ public sealed class PeopleTests : IAsyncLifetime
     private Task<PersonSettings> Add(string name, string? keyIfNone = null) =>
         _people.AddPersonAsync(name, _hub.Root[name], keyIfNone);
 
-    private static AppSettings Saved() => new ConfigurationService(NullLogger<ConfigurationService>.Instance).GetSettings();
+    private static AppSettings Saved()
+    {
+        using var config = new ConfigurationService(NullLogger<ConfigurationService>.Instance);
+        return config.GetSettings();
+    }
 
     private static string? Key(string folder, string dataDir = ".shuttervault")
     {
