@@ -4,7 +4,7 @@ using H.NotifyIcon.Core;
 
 namespace Hardcodet.Wpf.TaskbarNotification
 {
-    public enum BalloonIcon { None, Info, Warning, Error }
+    public enum BalloonIcon { Info }
 
     public class TaskbarIcon : H.NotifyIcon.TaskbarIcon
     {
@@ -12,12 +12,6 @@ namespace Hardcodet.Wpf.TaskbarNotification
         public TaskbarIcon() => ForceCreate(enablesEfficiencyMode: false);
 
         public void ShowBalloonTip(string title, string message, BalloonIcon symbol) =>
-            ShowNotification(title, message, symbol switch
-            {
-                BalloonIcon.Info => NotificationIcon.Info,
-                BalloonIcon.Warning => NotificationIcon.Warning,
-                BalloonIcon.Error => NotificationIcon.Error,
-                _ => NotificationIcon.None,
-            });
+            ShowNotification(title, message, NotificationIcon.Info);
     }
 }

@@ -7,6 +7,9 @@
 //   libraries.json  {libraries: [{id, name, folder, port}]}: one more listener per library, on
 //                   its port, for its folder. Its key is `apiToken` in server-secrets.json in
 //                   <folder>/.shuttervault/, <folder>/.homevault/ or <folder>/ (first found).
+//   keep-awake.flag "1" or "0", written by the Hub: read as the server starts and whenever it
+//                   changes, and the state logged. Keeping Windows awake is the real server's work;
+//                   this stand-in only says what it would hold.
 // The main listener serves UPLOAD_DIR with API_TOKEN; with no API_TOKEN it asks for no key.
 // A profile's library without a key refuses every call but /health and /hub/busy (open to all).
 //
@@ -189,6 +192,15 @@ function start() {
     } catch (e) { log(`could not write support-errors.json: ${e.message}`); }
   };
 
+  const flagFile = path.join(here, 'keep-awake.flag');
+  const readKeepAwake = () => {
+    let on = false;
+    try { on = fs.readFileSync(flagFile, 'utf8').trim() === '1'; } catch { /* no flag: sleep as Windows decides */ }
+    log(on ? 'keep-awake: on, would keep this computer awake while plugged in' : 'keep-awake: off, sleep as Windows decides');
+  };
+  readKeepAwake();
+  fs.watchFile(flagFile, { interval: 1000 }, readKeepAwake);
+
   const libraries = [{ name: 'Shutter Vault', root: uploadDir, records: () => dbPath, key: () => apiToken || null, port: Number(env('PORT', '3000')), main: true }];
   try {
     const file = JSON.parse(fs.readFileSync(path.join(here, 'libraries.json'), 'utf8'));
@@ -227,8 +239,8 @@ function start() {
     if (get && p === '/hub/busy') return send(res, 200, { backing_up: backingUp() });
 
     const key = lib.key();
-    const allowed = (!key && lib.main) || (key && req.headers.authorization === `Bearer ${key}`
-      || (get && p === '/gallery' && url.searchParams.get('token') === key));
+    const allowed = (!key && lib.main) || (key && (req.headers.authorization === `Bearer ${key}`
+      || (get && p === '/gallery' && url.searchParams.get('token') === key)));
     if (!allowed) return send(res, 401, { error: 'unauthorized' });
     if (!available) return send(res, 503, { error: 'folder not available' });
 

@@ -27,7 +27,7 @@ public class ConfigurationService : IConfigurationService, System.IDisposable
 
 	public event EventHandler? SettingsChanged;
 
-	public bool SettingsFileExists { get; }
+	public bool SettingsFileExists => File.Exists(_settingsPath);
 
 	public ConfigurationService(ILogger<ConfigurationService> logger)
 	{
@@ -36,7 +36,6 @@ public class ConfigurationService : IConfigurationService, System.IDisposable
 			_settingsPath = !string.IsNullOrWhiteSpace(overrideDir)
 				? Path.Combine(overrideDir, "settings.json")
 				: Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HomeVaultHub", "settings.json");
-			SettingsFileExists = File.Exists(_settingsPath);
 			_currentSettings = LoadSettings();
 			TryWatchEnv();
 	}

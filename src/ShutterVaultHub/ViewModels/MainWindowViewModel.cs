@@ -1766,6 +1766,7 @@ namespace ShutterVaultHub.ViewModels
                     await _people.RemovePersonAsync(id);
                     Tell(Loc.F("Removed {0} profile. The photos are still in the folder.", PersonText.Possessive(p.Name)));
                     OnPeopleChanged();
+                    if (IsOnline) await RestartServerAsync();
                 });
         }
 

@@ -65,7 +65,7 @@ public sealed class PersonRow : BaseViewModel
     public string Name
     {
         get => name;
-        set { if (SetProperty(ref name, value)) OnPropertyChanged(nameof(Initial)); }
+        set { if (SetProperty(ref name, value)) { OnPropertyChanged(nameof(Initial)); OnPropertyChanged(nameof(Headline)); } }
     }
 
     public string Initial => string.IsNullOrWhiteSpace(Name)

@@ -201,9 +201,13 @@ namespace ShutterVaultHub.ViewModels
 
             if (existing == null)
             {
+                var remade = _createdPersonId != null;
                 var created = await _people.AddPersonAsync(name, folder);
                 _createdPersonId = created.Id;
                 existing = created;
+                // The server reads the libraries file as it starts: one started for the old folder is restarted.
+                if (remade && (await _processManager.GetServerStatusAsync()).Status == ServerStatus.Online)
+                    await _processManager.RestartServerAsync();
             }
             else if (!string.Equals(existing.Name, name, StringComparison.Ordinal))
             {
