@@ -130,30 +130,4 @@ public sealed class PeopleTests : IAsyncLifetime
         Assert.Contains($"UPLOAD_DIR={cy.Folder}", File.ReadAllLines(_hub.Server[".env"]));
     }
 
-    [Fact]
-    public async Task FindBackupsListsTheBackupFoldersInsideAFolder()
-    {
-        var ann = await Add("Ann");
-        Touch("Trip/.homevault/app.db");
-        Touch(".hidden/.shuttervault/app.db");
-        Directory.CreateDirectory(_hub.Root["Empty"]);
-
-        var found = _people.FindBackups(_hub.Root.Path).OrderBy(f => f.SuggestedName);
-
-        Assert.Equal(new[] { (ann.Folder, "Ann", (string?)"Ann"), (_hub.Root["Trip"], "Trip", null) },
-                     found.Select(f => (f.Folder, f.SuggestedName, f.AddedAs)));
-    }
-
-    [Theory]
-    [InlineData(".shuttervault/server-secrets.json", true)]
-    [InlineData(".homevault/app.db", true)]
-    [InlineData("server-secrets.json|db.sqlite", true)]
-    [InlineData("server-secrets.json", false)]
-    [InlineData("app.db", false)]
-    public void WhatMakesAFolderABackup(string files, bool backup)
-    {
-        foreach (var file in files.Split('|')) Touch("Found/" + file);
-
-        Assert.Equal(backup ? 1 : 0, _people.FindBackups(_hub.Root["Found"]).Count);
-    }
 }

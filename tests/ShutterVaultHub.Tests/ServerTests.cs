@@ -86,7 +86,7 @@ public sealed class RunningServer : ServerHub
 public sealed class ProcessManagerTests : ServerHub
 {
     [Fact]
-    public async Task StartBringsTheServiceOnlineOnceAndStopTakesItOffline()
+    public async Task StartBringsTheServiceOnlineOnceRestartRenewsItAndStopTakesItOffline()
     {
 
         Assert.True(await Manager.StartServerAsync());
@@ -97,6 +97,11 @@ public sealed class ProcessManagerTests : ServerHub
 
         Assert.True(await Manager.StartServerAsync()); // already running: success, not a second copy
         Assert.Equal(running.ProcessId, (await Manager.GetServerStatusAsync()).ProcessId);
+
+        Assert.True(await Manager.RestartServerAsync()); // a new process that answers
+        var restarted = await Manager.GetServerStatusAsync();
+        Assert.Equal(ServerStatus.Online, restarted.Status);
+        Assert.NotEqual(running.ProcessId, restarted.ProcessId);
 
         Assert.True(await Manager.StopServerAsync());
         Assert.Equal(ServerStatus.Offline, (await Manager.GetServerStatusAsync()).Status);
@@ -158,6 +163,22 @@ public sealed class ServerStatusTests(RunningServer server) : IClassFixture<Runn
 
         Assert.Equal((true, 3, 4L, 165L, 2),
             (summary.IsKnown, summary.DeviceCount, summary.MediaCount, summary.TotalBytes, summary.PairedDeviceCount));
+    }
+
+    [Fact]
+    public async Task DamagedCopiesAndPhotosWithoutAPreviewAreCounted()
+    {
+        server.Library(new
+        {
+            damaged = new[] { new { file = "a/1.jpg", state = "waiting" }, new { file = "a/2.jpg", state = "gone" }, new { file = "a/3.jpg", state = "gone" } },
+            previews = new { automatic = false, disk_full = true },
+        }, ("a/1.jpg", 1), ("a/2.jpg", 1), ("a/3.jpg", 1), ("a/4.mov", 1));
+        Directory.CreateDirectory(Path.Combine(server.Uploads, ".shuttervault", "previews", "a"));
+        File.WriteAllText(Path.Combine(server.Uploads, ".shuttervault", "previews", "a", "1.jpg.jpg"), "");
+        var target = new HubTarget("127.0.0.1", server.Config.GetPort(), server.Config.GetSettings().ApiToken);
+
+        Assert.Equal(new DamagedCopies(1, 2), await server.Status.GetDamagedCopiesAsync(target));
+        Assert.Equal(new PreviewPreparation(2, false, true), await server.Status.GetPreviewPreparationAsync(target));
     }
 
     [Fact]
