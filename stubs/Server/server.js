@@ -195,7 +195,7 @@ function start() {
   const flagFile = path.join(here, 'keep-awake.flag');
   const readKeepAwake = () => {
     let on = false;
-    try { on = fs.readFileSync(flagFile, 'utf8').trim() === '1'; } catch { /* no flag: sleep as Windows decides */ }
+    try { on = fs.readFileSync(flagFile, 'utf8').trim() === '1'; } catch (e) { if (e.code !== 'ENOENT') log(`keep-awake.flag could not be read: ${e.message}`); }
     log(on ? 'keep-awake: on, would keep this computer awake while plugged in' : 'keep-awake: off, sleep as Windows decides');
   };
   readKeepAwake();
