@@ -50,4 +50,13 @@ public sealed class FolderRulesTests : IDisposable
 
         Assert.Equal(new FolderCheck(FolderKind.New, folder), Check(folder));
     }
+
+    [Fact]
+    public void AFolderOnADriveIsInsideThatDrivesRoot()
+    {
+        var root = Path.GetPathRoot(_dir.Path)!;
+
+        Assert.True(PeopleService.IsInside(_dir.Path, root));
+        Assert.False(PeopleService.IsInside(root, root));
+    }
 }

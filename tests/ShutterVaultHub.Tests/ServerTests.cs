@@ -109,6 +109,10 @@ public sealed class ProcessManagerTests : ServerHub
     }
 
     [Fact]
+    public void AnUptimeOverADayKeepsItsHours() =>
+        Assert.Equal("25:00:05", new ServerInfo { Uptime = new TimeSpan(25, 0, 5) }.UptimeDisplayText);
+
+    [Fact]
     public async Task TheSessionLogHoldsWhatTheServerWroteSinceItBegan()
     {
         Assert.True(await Manager.StartServerAsync());

@@ -62,7 +62,7 @@ namespace ShutterVaultHub.Models
         /// <summary>
         /// Uptime as formatted string
         /// </summary>
-        public string UptimeDisplayText => Uptime?.ToString(@"hh\:mm\:ss") ?? "N/A";
+        public string UptimeDisplayText => Uptime is { } u ? $@"{(int)u.TotalHours:00}:{u:mm\:ss}" : "N/A";
 
         /// <summary>
         /// Memory usage as formatted string

@@ -89,6 +89,7 @@ public class ConfigurationService : IConfigurationService, System.IDisposable
 		catch (Exception ex)
 		{
 			_logger.LogError(ex, "Failed to save settings");
+			throw;
 		}
 	}
 
@@ -286,6 +287,7 @@ public class ConfigurationService : IConfigurationService, System.IDisposable
 		catch (Exception ex)
 		{
 			_logger.LogError(ex, "Failed to update .env");
+			throw;
 		}
 	}
 

@@ -60,8 +60,8 @@ public sealed class PeopleService : IPeopleService
 
     public static bool IsInside(string inner, string outer)
     {
-        var child = Normalize(inner) + Path.DirectorySeparatorChar;
-        var parent = Normalize(outer) + Path.DirectorySeparatorChar;
+        var child = Normalize(inner).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        var parent = Normalize(outer).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         return child.Length > parent.Length
             && child.StartsWith(parent, StringComparison.OrdinalIgnoreCase);
     }

@@ -173,6 +173,7 @@ public class ProcessManagerService : IProcessManagerService
                 info.ProcessId = process.Id;
                 info.Uptime = DateTime.Now - process.StartTime;
                 info.MemoryUsage = process.WorkingSet64;
+                process.Dispose();
             }
             info.Status = info.IsReachable ? ServerStatus.Online
                 : info.ProcessId is null ? ServerStatus.Offline : ServerStatus.Starting;
@@ -285,6 +286,7 @@ public class ProcessManagerService : IProcessManagerService
             var process = Process.GetProcessById(int.Parse(parts[0], CultureInfo.InvariantCulture));
             var started = DateTime.Parse(parts[1], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
             if (!process.HasExited && Math.Abs((process.StartTime.ToUniversalTime() - started).TotalSeconds) < 2) return process;
+            process.Dispose();
         }
         catch
         {

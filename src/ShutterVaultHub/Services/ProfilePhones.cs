@@ -132,8 +132,7 @@ public static class ProfilePhones
         for (int k = n; k >= 1; k--)
             if (widthOf(Said(k)) <= room) return Said(k);
 
-        if (n == 1) return names[0];
-        var more = Loc.F(" and {0} more", n - 1);
+        var more = n == 1 ? string.Empty : Loc.F(" and {0} more", n - 1);
         var whole = names[0];
         while (whole.Length > 1 && widthOf(whole + "…" + more) > room)
             whole = whole[..^1];

@@ -318,7 +318,7 @@ public class ServerStatusService : IServerStatusService
             var port = _configService.GetPort();
             var serverHost = _configService.GetConnectHost();
 
-            var response = await _httpClient.GetAsync($"http://{serverHost}:{port}/health");
+            using var response = await _httpClient.GetAsync($"http://{serverHost}:{port}/health");
             if (!response.IsSuccessStatusCode) return false;
 
             var body = await response.Content.ReadAsStringAsync();
@@ -341,7 +341,7 @@ public class ServerStatusService : IServerStatusService
             var port = _configService.GetPort();
             var serverHost = _configService.GetConnectHost();
 
-            var response = await _httpClient.GetAsync($"http://{serverHost}:{port}/files");
+            using var response = await _httpClient.GetAsync($"http://{serverHost}:{port}/files");
             if (response.IsSuccessStatusCode)
             {
                 var json = await response.Content.ReadAsStringAsync();

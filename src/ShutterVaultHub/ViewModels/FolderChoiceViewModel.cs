@@ -214,6 +214,7 @@ public sealed class FolderChoiceViewModel : BaseViewModel
             : FolderRules.Check(_folder, Name, _people.People, _exceptId);
 
         _info = null;
+        _infoTicket++;                 // a read still under way is for the folder before
         RefreshSpace();
         RaiseAll();
 

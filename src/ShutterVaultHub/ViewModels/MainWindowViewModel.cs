@@ -915,7 +915,7 @@ namespace ShutterVaultHub.ViewModels
             {
                 var i = text.LastIndexOf('\n', end);
                 if (i < 0) return text;            // fewer lines than max
-                if (newlines == maxLines) return text.Substring(i + 1);  // cut after the maxLines-th newline
+                if (newlines + 1 == maxLines) return text.Substring(i + 1);  // cut after the maxLines-th newline
                 end = i - 1;
                 newlines++;
             }
@@ -1235,6 +1235,7 @@ namespace ShutterVaultHub.ViewModels
                 if (string.IsNullOrWhiteSpace(apiToken))
                 {
                     Warn(Loc.T("Create an access key in Settings > Advanced first."));
+                    return;
                 }
 
                 // Also offer every other adapter's address: whichever network a
@@ -1306,7 +1307,7 @@ namespace ShutterVaultHub.ViewModels
             {
                 var ip = _configService.GetLanIPv4();
                 if (string.IsNullOrWhiteSpace(ip)) ip = _configService.GetConnectHost();
-                return $"http://{ip}:{Settings?.Port ?? _configService.GetPort()}";
+                return $"http://{ip}:{(Settings?.Port is > 0 ? Settings!.Port : _configService.GetPort())}";
             }
         }
 
@@ -1611,7 +1612,8 @@ namespace ShutterVaultHub.ViewModels
                 p.ActivityClearedAt = now;
                 PeopleRows.FirstOrDefault(r => r.Id == profileId)?.ClearActivity();
             }
-            await _people.SaveAsync();
+            try { await _people.SaveAsync(); }
+            catch (Exception ex) { Warn(Loc.T("Couldn't save your settings."), ex.Message); }
             if (profileId is null) foreach (var r in PeopleRows) r.ClearActivity();
             RebuildActivity();
         }
@@ -1763,10 +1765,14 @@ namespace ShutterVaultHub.ViewModels
                 Loc.T("You can add the profile back by clicking Add a profile and choosing the folder listed above."),
                 Loc.T("Remove Profile"), async () =>
                 {
-                    await _people.RemovePersonAsync(id);
-                    Tell(Loc.F("Removed {0} profile. The photos are still in the folder.", PersonText.Possessive(p.Name)));
-                    OnPeopleChanged();
-                    if (IsOnline) await RestartServerAsync();
+                    try
+                    {
+                        await _people.RemovePersonAsync(id);
+                        Tell(Loc.F("Removed {0} profile. The photos are still in the folder.", PersonText.Possessive(p.Name)));
+                        OnPeopleChanged();
+                        if (IsOnline) await RestartServerAsync();
+                    }
+                    catch (Exception ex) { Warn(Loc.T("Couldn't remove the profile."), ex.Message); }
                 });
         }
 
@@ -1891,7 +1897,7 @@ namespace ShutterVaultHub.ViewModels
                 var up = false;
                 while (!up && DateTime.UtcNow < deadline)
                 {
-                    try { var r = await _probe.GetAsync($"http://127.0.0.1:{p.Port}/health"); up = r.IsSuccessStatusCode; }
+                    try { using var r = await _probe.GetAsync($"http://127.0.0.1:{p.Port}/health"); up = r.IsSuccessStatusCode; }
                     catch { }
                     if (!up) await Task.Delay(500);
                 }

@@ -224,6 +224,7 @@ public sealed class PairWaitViewModel : BaseViewModel, IDisposable
 
     private void MarkConnected(string phone)
     {
+        if (IsConnected) return;    // an earlier poll that was still under way found it first
         _timer.Stop();
         ConnectedTitle = Loc.F(
             "{0} {1} is connected",

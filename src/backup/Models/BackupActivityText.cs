@@ -42,7 +42,7 @@ public static class BackupActivityText
                 : lead + more + failedNote,
             // The run was cut off by its own clock; the sentence leads with what happened.
             "time_up" => Ended(Loc.T("iOS ended the run early"), Loc.T("The rest goes next time.")) + failedTail,
-            "interrupted" => InterruptReason(b.Detail) switch { var (reason, then) => Ended(reason, then) },
+            "interrupted" => InterruptReason(b.Detail) switch { var (reason, then) => Ended(reason, then) } + failedTail,
             "failed_items" => Ended(Loc.F("{0} couldn't be read", Count(b.Failed, "photo", "photos")),
                                     Loc.T("They'll be tried again.")),
             "more_to_check" => Loc.F("{0} · still checking older photos. It carries on next time", lead),

@@ -248,7 +248,7 @@ namespace ShutterVaultHub.Localization
             var map = _texts.GetOrCreateValue(o);                  // one ConditionalWeakTable lookup per element, not two
             string enKey;
             if (map.TryGetValue(p, out var rec) && rec.set == cur) enKey = rec.enKey;   // keys are always English
-            else enKey = cur;
+            else enKey = !_es.ContainsKey(cur) ? _es.FirstOrDefault(kv => kv.Value == cur).Key ?? cur : cur;   // already Spanish: its English key
             string want = T(enKey);
             if (want != cur) o.SetValue(p, want);
             map[p] = (enKey, want);
