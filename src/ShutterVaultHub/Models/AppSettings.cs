@@ -39,7 +39,7 @@ namespace ShutterVaultHub.Models
         public bool ScheduleFriday { get; set; } = true;
         public bool ScheduleSaturday { get; set; } = true;
         public bool ScheduleSunday { get; set; } = true;
-public string Language { get; set; } = "auto";  // "en", "th", "auto"
+public string Language { get; set; } = "auto";  // "en", "es", "auto"
 
         public bool AutoCheckForUpdates { get; set; } = true;
 

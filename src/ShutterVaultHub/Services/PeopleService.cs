@@ -567,7 +567,7 @@ public sealed class PeopleService : IPeopleService
                 last = utc.ToLocalTime();
             }
 
-            int? photos = root.TryGetProperty("photoCount", out var n2) && n2.TryGetInt32(out var v) ? v : null;
+            int? photos = root.TryGetProperty("photoCount", out var photoCount) && photoCount.TryGetInt32(out var v) ? v : null;
 
             return new LibraryInfo
             {

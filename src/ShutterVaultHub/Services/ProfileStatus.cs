@@ -56,7 +56,7 @@ public static class ProfileStatus
 
         Reported("unauthorized", "pair",
             (n, at) => Loc.F("This computer refused {0} {1} {2} since {3}. Show the code and scan it with the phone.",
-                PersonText.Possessive(i.Name), phone, Nx(n), Day(at, i.Now)),
+                PersonText.Possessive(i.Name), phone, Times(n), Day(at, i.Now)),
             Loc.T("Needs pairing"), Loc.T("Show Pairing QR Code"), "show-code");
 
         Reported("no_photo_access", "photos",
@@ -65,7 +65,7 @@ public static class ProfileStatus
 
         Reported("disk_full", "disk",
             (n, at) => Loc.F("The drive with {0} folder filled up, so backups stopped {1} since {2}. Make room on it, or move the folder to a bigger drive.",
-                PersonText.Possessive(i.Name), Nx(n), Day(at, i.Now)),
+                PersonText.Possessive(i.Name), Times(n), Day(at, i.Now)),
             Loc.T("Computer disk full"), Loc.T("Open folder"), "open-folder");
 
         if (i.DriveFreeBytes is { } free && i.DriveTotalBytes is { } total && total > 0)
@@ -82,10 +82,10 @@ public static class ProfileStatus
                     ActionText: Loc.T("Open folder"), Action: "open-folder"));
         }
 
-        if (i.Damaged is { } dmg && dmg.Waiting + dmg.Gone > 0)
+        if (i.Damaged is { } damaged && damaged.Waiting + damaged.Gone > 0)
             problems.Add(new ProfileProblem(
-                "damaged", Loc.F("{0:N0} damaged", dmg.Waiting + dmg.Gone),
-                MainWindowViewModel.DamagedText(dmg.Waiting, dmg.Gone)));
+                "damaged", Loc.F("{0:N0} damaged", damaged.Waiting + damaged.Gone),
+                MainWindowViewModel.DamagedText(damaged.Waiting, damaged.Gone)));
 
         if (phones.Count == 0)
         {
@@ -122,7 +122,7 @@ public static class ProfileStatus
         return at.ToString(at.Year == now.Year ? Loc.T("MMM d") : Loc.T("MMM d, yyyy"), Loc.Culture);
     }
 
-    internal static string Nx(int n)
+    internal static string Times(int n)
     {
         if (n >= 60)
             return Loc.T("at least 60 times");

@@ -20,13 +20,13 @@ public static class SupportReportService
     public static string ResolveLogDirectory(string? configured, string uploadDirectory, string serverDirectory)
     {
         string Abs(string value) => Path.GetFullPath(Path.IsPathRooted(value) ? value : Path.Combine(serverDirectory, value));
-        bool Same(string? a, string? k) => string.Equals(a?.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), k?.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
+        bool Same(string? a, string? b) => string.Equals(a?.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), b?.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
         string upload = Abs(string.IsNullOrWhiteSpace(uploadDirectory) ? "uploads" : uploadDirectory);
-        string before = Path.Combine(upload, ".logs"), settings = Path.Combine(upload, ".shuttervault"), currentLogs = Path.Combine(settings, ".logs");
-        string oldSettings = Path.Combine(upload, ".homevault"), oldLogs = Path.Combine(oldSettings, ".logs");
+        string before = Path.Combine(upload, ".logs"), dataFolder = Path.Combine(upload, ".shuttervault"), currentLogs = Path.Combine(dataFolder, ".logs");
+        string oldDataFolder = Path.Combine(upload, ".homevault"), oldLogs = Path.Combine(oldDataFolder, ".logs");
         string? explicitPath = string.IsNullOrWhiteSpace(configured) ? null : Abs(configured.Trim().Trim('"', '\''));
         if (explicitPath is not null && !Same(explicitPath, before) && !Same(explicitPath, currentLogs) && !Same(explicitPath, oldLogs)) return explicitPath;
-        if (Directory.Exists(oldSettings) && !File.Exists(Path.Combine(settings, "app.db")) && !File.Exists(Path.Combine(settings, "db.sqlite")) && Directory.Exists(oldLogs)) return oldLogs;
+        if (Directory.Exists(oldDataFolder) && !File.Exists(Path.Combine(dataFolder, "app.db")) && !File.Exists(Path.Combine(dataFolder, "db.sqlite")) && Directory.Exists(oldLogs)) return oldLogs;
         if (Directory.Exists(currentLogs)) return currentLogs;
         if (Directory.Exists(oldLogs)) return oldLogs;
         if (Directory.Exists(before)) return before;

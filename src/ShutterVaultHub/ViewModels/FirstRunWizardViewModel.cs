@@ -163,8 +163,8 @@ namespace ShutterVaultHub.ViewModels
 
         private async Task ShowPairAsync()
         {
-            var step = _createdPersonId == null ? null : _people.Find(_createdPersonId);
-            if (step == null) return;
+            var person = _createdPersonId == null ? null : _people.Find(_createdPersonId);
+            if (person == null) return;
             OnPropertyChanged(nameof(PairSetUpTitle));
             OnPropertyChanged(nameof(PairSetUpBody));
 
@@ -178,8 +178,8 @@ namespace ShutterVaultHub.ViewModels
             ShowPairSetUp = false;
             Pair?.Dispose();
 
-            Pair = new PairWaitViewModel(_configService, _people, step,
-                Loc.F("Scan this to pair with {0} profile", PersonText.Possessive(step.Name)));
+            Pair = new PairWaitViewModel(_configService, _people, person,
+                Loc.F("Scan this to pair with {0} profile", PersonText.Possessive(person.Name)));
             await Pair.StartAsync();
         }
 

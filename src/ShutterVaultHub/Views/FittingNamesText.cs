@@ -61,13 +61,13 @@ public sealed class FittingNamesText : TextBlock
         var face = new Typeface(FontFamily, FontStyle, FontWeight, FontStretch);
         var dip = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         var mode = TextOptions.GetTextFormattingMode(this);
-        double w(string s)
+        double WidthOf(string s)
         {
             if (s.Length == 0)
                 return 0;
             return new FormattedText(s, CultureInfo.CurrentUICulture, FlowDirection, face, FontSize, Brushes.Black, null, mode, dip).WidthIncludingTrailingWhitespace;
         }
 
-        Text = ProfilePhones.Line(names, w, Math.Max(0, ActualWidth - w(tail) - 1)) + tail;
+        Text = ProfilePhones.Line(names, WidthOf, Math.Max(0, ActualWidth - WidthOf(tail) - 1)) + tail;
     }
 }
