@@ -52,10 +52,6 @@ namespace ShutterVaultHub.Services
         /// <summary>Whether a window is open; decides how the app comes back after installing.</summary>
         public Func<bool>? WindowIsOpen { get; set; }
 
-        /// <summary>The public key the feed's signature is checked against.</summary>
-        private const string PublicKey =
-            "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEKzATq4aWE+y/9HZym9DLr0mr73zcFRX8k7tatjBr4zeITExmgu72ORcWALULiF+ImNfHSjb0xZfNBTiNtmJuQQ==";
-
         public UpdateService(ILogger<UpdateService> logger, IConfigurationService config)
             : this(new UpdateWorld(() => config.GetPort()), DefaultFolder(),
                    UpdateFeed.Whole(System.Reflection.Assembly.GetExecutingAssembly().GetName().Version ?? new Version(0, 0, 0)),
@@ -67,7 +63,7 @@ namespace ShutterVaultHub.Services
 
         public UpdateService(IUpdateWorld world, string folder, Version current,
             Func<bool> autoCheck, Func<bool> autoInstall,
-            Func<string>? feedOverride = null, ILogger? logger = null, string publicKey = PublicKey)
+            Func<string>? feedOverride = null, ILogger? logger = null, string publicKey = UpdateFeed.PublicKey)
         {
             _world = world;
             _dir = folder;
@@ -101,11 +97,11 @@ namespace ShutterVaultHub.Services
             try
             {
                 Directory.CreateDirectory(_dir);
-                string? toWhole = ReadNote("pending_to");
-                if (toWhole != null)
+                string? pendingTo = ReadNote("pending_to");
+                if (pendingTo != null)
                 {
                     WriteNotes(n => { n.Remove("pending_to"); n.Remove("pending_from"); }); // done, either way
-                    if (System.Version.TryParse(toWhole, out Version? nowDoing) && UpdateFeed.Whole(nowDoing) > Current)
+                    if (System.Version.TryParse(pendingTo, out Version? pending) && UpdateFeed.Whole(pending) > Current)
                         // The installer was started for a newer version and this copy is still older.
                         Set(UpdateState.CouldntInstall);
                 }

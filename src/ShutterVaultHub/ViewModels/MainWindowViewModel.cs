@@ -507,7 +507,7 @@ namespace ShutterVaultHub.ViewModels
         public string PreviewPreparationText => _previewPreparation?.Text ?? string.Empty;
         public bool HasPreviewPreparation => IsOnline && (_previewPreparation?.IsVisible ?? false);
         public bool HasPreviewProblem => HasPreviewPreparation && (_previewPreparation?.DiskFull ?? false);
-        public string PreviewPreparationExplanation => Loc.T("Smaller images for browsing on your phone and in the gallery. This is separate from copying photos from your phone. The count refreshes about every 30 seconds.");
+        public string PreviewPreparationExplanation => Loc.T(PreviewPreparation.Explanation);
 
         private void SetPreviewPreparation(PreviewPreparation? value)
         {
@@ -566,8 +566,7 @@ namespace ShutterVaultHub.ViewModels
             get
             {
                 var s = _configService.GetSettings().Language;
-                var known = s is "en" or "es";
-                return known ? _configService.GetSettings().Language : "auto";
+                return s is "en" or "es" ? s : "auto";
             }
         }
 
@@ -679,13 +678,12 @@ namespace ShutterVaultHub.ViewModels
 
         public static string DescribePhoneBackup(PairedPhone p)
         {
-            var media = p.MediaCount switch
+            return p.MediaCount switch
             {
                 0 => Loc.T("Nothing backed up yet"),
                 1 => Loc.T("1 item backed up"),
                 _ => Loc.F("{0:N0} items backed up", p.MediaCount),
             };
-            return media;
         }
 
         public static string DescribePhone(PairedPhone p, string? profile = null)
