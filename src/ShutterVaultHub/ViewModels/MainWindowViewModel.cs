@@ -586,7 +586,7 @@ namespace ShutterVaultHub.ViewModels
             var target = Loc.Resolve(language);
             if (target == Loc.Current) return;
             Application.Current?.Dispatcher.BeginInvoke(
-                System.Windows.Threading.DispatcherPriority.Background, (Action)(() => ApplyLanguage(target)));
+                System.Windows.Threading.DispatcherPriority.Background, () => ApplyLanguage(target));
         }
 
         private void ApplyLanguage(string target)
